@@ -362,13 +362,14 @@ namespace MvLogisticsSDKNet
                     byte[] text = Encoding.UTF8.GetBytes((string)code.Attribute("Text"));
                     byte[] buffer = new byte[MaxCodeLength];
                     Array.Copy(text, buffer, Math.Min(text.Length, MaxCodeLength));
+                    int? quality = (int?)code.Attribute("Quality");
                     stList.stCodeInfo[stList.nCodeNum++] = new MVLGS_CODE_INFO
                     {
                         strCode = buffer,
                         enBarType = Enum.Parse<MVLGS_CODE_TYPE>((string)code.Attribute("Type")),
                         nAngle = (int?)code.Attribute("Angle") ?? 0,
-                        bCodeQualityEnable = code.Attribute("Quality") != null,
-                        stCodeQuality = new MVLGS_CODE_QUALITY { nOverQuality = (int?)code.Attribute("Quality") ?? 0 },
+                        bCodeQualityEnable = quality.HasValue,
+                        stCodeQuality = new MVLGS_CODE_QUALITY { nOverQuality = quality ?? 0 },
                     };
                 }
                 foreach (XElement waybill in list.Elements("Waybill").Take(MaxWaybills))
