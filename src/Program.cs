@@ -105,14 +105,13 @@ namespace BasicDemo
                             Byte[] Imagebuffer = null;
                             for (int k = 0; k < stPackageInfo.stCodeList[i].nWaybillNum; k++)
                             {
-                                // The name joins date and time parts without zero padding. For
-                                // example, hour 9, minute 5 and second 7 give "957". The indexes i
-                                // and k are appended so that waybills of one package saved in the same
-                                // second get distinct names. The "Waybill" folder must already
-                                // exist, or the FileStream constructor throws.
-                                WaybillFullName = string.Format("Waybill/{0}{1}{2}{3}{4}{5}_{6}_{7}.jpg",
-                                                                DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day,
-                                                                DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, i, k);
+                                // The name holds the date and time read once and zero padded, so
+                                // 9:05:07 gives "090507". The trigger index and the indexes i and k
+                                // are appended so that waybills of packages or code lists saved in
+                                // the same second get distinct names. The "Waybill" folder must
+                                // already exist, or the FileStream constructor throws.
+                                WaybillFullName = string.Format("Waybill/{0:yyyyMMddHHmmss}_{1}_{2}_{3}.jpg", DateTime.Now,
+                                                                stPackageInfo.stCodeList[i].stImage.nTriggerIndex, i, k);
                                 FileStream pFile = new FileStream(WaybillFullName, FileMode.Create, FileAccess.Write);
                                 // The buffer is sized from nImageLen, and that length is cast to
                                 // int for Marshal.Copy and Write. The whole JPEG is copied out of
