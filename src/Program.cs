@@ -227,9 +227,9 @@ namespace BasicDemo
             // The major mask is a long literal so that 0xFF000000 keeps its high bit. The shift
             // then moves the top byte down to 0..255.
             int nVersionMajor = (int)((nVersion & 0xFF000000L) >> 24);
-            int nVersionMinor = (int)((nVersion & 0x00FF0000) >> 16);
-            int nVersionRevision = (int)((nVersion & 0x0000FF00) >> 8);
-            int nVersionSPNumber = (int)((nVersion & 0x000000FF));
+            int nVersionMinor = (nVersion & 0x00FF0000) >> 16;
+            int nVersionRevision = (nVersion & 0x0000FF00) >> 8;
+            int nVersionSPNumber = nVersion & 0x000000FF;
             Console.WriteLine("MV_LGS_GetVersion_NET: V" + nVersionMajor + "." + nVersionMinor + "." + nVersionRevision + "." + nVersionSPNumber);
 
             //Create Handle
@@ -345,7 +345,7 @@ namespace BasicDemo
                                             // key press lands on the same line as the prompt.
                                             Console.Write("Please press enter key to get package information, or press any key to stop grabbing!");
                                             // Soft Tirgger five times
-                                            if ((int)System.Console.Read() == 13)
+                                            if (System.Console.Read() == 13)
                                             {
                                                 // Each cycle opens the trigger, waits one second,
                                                 // closes it and waits again. Five cycles take about
