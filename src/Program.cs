@@ -408,7 +408,7 @@ namespace BasicDemo
 
             // A non-zero nRet here means some step failed and left the handle in place. It is
             // destroyed here, but only after the error has been printed.
-            if (0 != nRet)
+            if (MvLogistics.MV_LGS_OK != nRet)
             {
                 nRet = cMvLogistics.MV_LGS_DestroyHandle_NET();
                 if (MvLogistics.MV_LGS_OK != nRet)
